@@ -434,7 +434,7 @@ namespace SOLNOTEC.SDK.Device
             for (var i = 0; i < buttons.Count; i += 3)
             {
                 html += CPLLCSDKUIX.uiButtonGroupBegin(15) +
-                        string.Concat(buttons.Skip(i).Take(3).Select(button => button.Render())) +
+                        string.Concat(buttons.Skip(i).Take(3).Select(button => button.createUI())) +
                         CPLLCSDKUIX.uiButtonGroupEnd(15);
             }
 

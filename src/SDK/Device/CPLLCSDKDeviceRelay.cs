@@ -704,13 +704,13 @@ namespace SOLNOTEC.SDK.Device
             var _uiDisabled = state ? string.Empty : CPLLCSTRINGS.ceUiDisabled;
             var _uiLabel = state ? getExtensionUiToggle().getFB() : CPLLCSTRINGS.Text[0xFFFF0A8C];
 
-            // The four values are written in one batch so they change together. The keys
-            // "getExtensionCloseButton" and "getExtensionOpenButton" are the literal method names.
+            // The four values are written in one batch so they change together, under the keys the
+            // owner's establishPropertiesUI creates for the page, its marker and its texts.
             using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)getOwner().Properties[nameof(getExtensionCloseButton)]).Value = _uiOpenDevice;
-                ((SOLNOTECProperty<string>)getOwner().Properties[CPLLCSTRINGS.Text[0xFFFF0A8A]]).Value = _uiDisabled;
-                ((SOLNOTECProperty<string>)getOwner().Properties[nameof(getExtensionOpenButton)]).Value = _uiLabel;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING]).Value = _uiOpenDevice;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_HEADER]).Value = _uiDisabled;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_CLOSED]).Value = _uiLabel;
                 ((SOLNOTECProperty<string>)getOwner().Properties[CPLLCGUIDS.ce2_uiCurrent]).Value = _uiLabel;
             }
 
@@ -796,12 +796,11 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(CPLLCSTRINGS.Text[0xFFFF0266] + getDevice().Name + CPLLCSTRINGS.Text[0xFFFF1989] + getSettings().iconClose + CPLLCSTRINGS.Text[0xFFFF19B7] + getSettings().uiClose);
             onConsole?.Invoke(CPLLCSTRINGS.Text[0xFFFF0266] + getDevice().Name + CPLLCSTRINGS.Text[0xFFFF1989] + getSettings().iconOpen + CPLLCSTRINGS.Text[0xFFFF19B7] + getSettings().uiOpen);
-            // Property keys here are the literal method names, such as "getExtensionUiScreen".
-            // Renaming these methods changes the keys read and written. After the batch,
-            // isInitialized is set to true.
+            // The screen goes under the key the owner's establishPropertiesMain creates. After the
+            // batch, isInitialized is set to true.
             using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)getOwner().Properties[nameof(getExtensionUiScreen)]).Value = getSettings().coverType;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_SCREEN]).Value = getSettings().coverType;
                 getExtensionDeviceActiveToggle()?.initializeUI();
                 getExtensionUiPin()?.initializeUI();
                 getExtensionUiToggle()?.initializeUI();
@@ -920,13 +919,12 @@ namespace SOLNOTEC.SDK.Device
         private void OnDeviceState(string state, string label)
         {
             onConsole?.Invoke(string.Format(CPLLCSTRINGS.Text[0xFFFF0F06], CPLLCSTRINGS.Text[0xFFFF0266], getDevice().Name, getSettings().isDevice));
-            // The state and label are written in one batch. The label goes both to the
-            // "getExtensionOpenButton" key and to the current-label property, as in
-            // enableDisableUI.
+            // The state and label are written in one batch. The label goes both to the closed
+            // text and to the current-label property, as in enableDisableUI.
             using (getOwner().Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)getOwner().Properties[nameof(getExtensionUiToggle)]).Value = state;
-                ((SOLNOTECProperty<string>)getOwner().Properties[nameof(getExtensionOpenButton)]).Value = label;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_STATE]).Value = state;
+                ((SOLNOTECProperty<string>)getOwner().Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_CLOSED]).Value = label;
                 ((SOLNOTECProperty<string>)getOwner().Properties[CPLLCGUIDS.ce2_uiCurrent]).Value = label;
             }
         }

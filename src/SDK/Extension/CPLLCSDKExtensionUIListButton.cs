@@ -108,7 +108,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.setOwner(owner);
             this.setType(type);
-            this.setID(id);
+            this.setId(id);
             Prefix = "ListButton";
             // The label starts as the type string until setLabel changes it.
             Label = type;

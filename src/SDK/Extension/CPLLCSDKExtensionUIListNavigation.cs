@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             this.setOwner(owner);
             this.setType(type);
-            this.setID(id);
+            this.setId(id);
             // A negative count becomes 0, which creates no buttons.
             this.setNumber(Math.Max(0, number));
             Prefix = "ListNavigate";
@@ -73,7 +73,7 @@ namespace SOLNOTEC.SDK.Extension
                 // the list takes 100 to 109.
                 Buttons.Add(new CPLLCSDKExtensionUIButton
                 (
-                    parent: this.getOwner(),
+                    owner: this.getOwner(),
                     type: string.Format("Button({0})", (i + 1)),
                     id: id + i,
                     button: button)
@@ -133,10 +133,10 @@ namespace SOLNOTEC.SDK.Extension
                 // Labels are one-based, and pressable is false for every button.
                 button.establishAttributes
                 (
-                    label: string.Format("Button({0})", (button.Value.index + 1)),
-                    source: "%ICON%",
-                    item: string.Empty,
-                    pressable: false
+                    title: string.Format("Button({0})", (button.Value.index + 1)),
+                    help: "%ICON%",
+                    value: string.Empty,
+                    required: false
                 );
             }
         }

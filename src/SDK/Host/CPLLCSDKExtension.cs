@@ -321,7 +321,7 @@ namespace SOLNOTEC.SDK.Host {
       onConsole?.Invoke("Host leaving ApplyConfigurationItems");
       return handleApplyConfigurationItemsReturn();
     }
-    protected void establishConfiguration(
+    protected override void establishConfiguration(
       DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func) {
       onConsole?.Invoke("Host entering establishConfiguration");
 

@@ -224,8 +224,8 @@ namespace SOLNOTEC.SDK.LaMetric {
           duration = 1;
         }
         sent = laMetric.Notify(
-          icon,
           text,
+          icon,
           valueAt(value, 4),
           valueAt(value, 5),
           duration, 1, 0) != null;
