@@ -139,7 +139,7 @@ namespace SOLNOTEC.License {
 				if (want == isOn) return;
 				CrestronConsole.PrintLine(module + " " + version + " debugging " + (want ? "ON" : "off"));
 				on = want;
-				if (want) startLogging();
+				if (want) startLogging(); else Logger.Stop();
 			}
 			// Raised outside gate so a handler cannot hold up other callers.
 			onChanged?.Invoke(want);

@@ -226,7 +226,8 @@ namespace SOLNOTEC.Support
             string m = ex.Message ?? string.Empty;
             return m.IndexOf("Cannot listen more than one", StringComparison.OrdinalIgnoreCase) >= 0
                 || m.IndexOf("already registered", StringComparison.OrdinalIgnoreCase) >= 0
-                || m.IndexOf("already in use", StringComparison.OrdinalIgnoreCase) >= 0;
+                || m.IndexOf("already in use", StringComparison.OrdinalIgnoreCase) >= 0
+                || m.IndexOf("conflicts with an existing registration", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>

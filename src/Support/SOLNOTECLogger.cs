@@ -81,7 +81,7 @@ namespace SOLNOTEC.Support
                             // The + 2 counts the CR LF that WriteLine appends. Example: with
                             // maxFileBytes at 10485760 and 10485700 already counted, a
                             // 60-character message gives 10485762, so the line is tagged and the
-                            // file is dropped.
+                            // next line goes to a new file.
                             bool startNew = (_fileBytes + value.Length + 2) >= maxFileBytes;
                             using (StreamWriter sw = f.AppendText())
                             {
@@ -91,8 +91,8 @@ namespace SOLNOTEC.Support
                             }
                             _fileBytes += value.Length + 2;
                             // The line that crosses the limit is still written in full and marked;
-                            // only after that is the current file dropped.
-                            if (startNew) _file = null;
+                            // only after that does Reset open a new file.
+                            if (startNew) Reset();
                         }
                         catch (Exception) { }
                     }

@@ -368,7 +368,7 @@ namespace SOLNOTEC.SDK.Device
                 else
                 {
                     // Without an enable/disable control the screen is built enabled right away.
-                    // With one, RetrieveAttributes builds it from the stored state.
+                    // RetrieveAttributes builds it again from the settings.
                     enableDisableUI(true);
                 }
 
@@ -495,12 +495,9 @@ namespace SOLNOTEC.SDK.Device
             getExtensionUiScreen()?.retrieveAttributes();
             getExtensionUiToggle().retrieveAttributes();
             getExtensionDeviceActiveToggle()?.retrieveAttributes();
-            if (getExtensionDeviceActiveToggle() != null)
-            {
-                // The screen is rebuilt from the stored enable/disable state once attributes are
-                // loaded.
-                enableDisableUI(getExtensionDeviceActiveToggle().State);
-            }
+            // The screen is rebuilt once attributes are loaded, so it shows the pin and screen
+            // settings, from the stored enable/disable state or enabled without that control.
+            enableDisableUI(getExtensionDeviceActiveToggle()?.State ?? true);
         }
 
         /// <summary>

@@ -127,6 +127,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListInterlock.raisePressed(){1}previous:{2} current:{3}", new object[] { Id, ers(), eventIdUp(), index }));
             string interalIdDown = eventIdDown(index);
+            raiseEvent(eventIdUp(index));
 
             // Pressing the same button again skips this event. An id that was never published is
             // also skipped.
@@ -135,7 +136,6 @@ namespace SOLNOTEC.SDK.Extension
                 raiseEvent(eventIdUp());
             }
 
-            raiseEvent(eventIdUp(index));
             // The stored id is kept for the next selection change.
             eventIdUp(interalIdDown);
         }

@@ -65,6 +65,8 @@ namespace SOLNOTEC.SDK.Extension
         public override void retrieveAttributes()
         {
             _code = getSettings().promptPin ? getOwner().nodeDevice.getString(pr("Code")) ?? string.Empty : string.Empty;
+            // A code set or cleared shows at once: the page initializes its controls only once.
+            setProperty(pr("locked"), isLocked);
             onConsole?.Invoke(Id + ers() + "retrieveAttributes hasPinCode " + hasPinCode);
         }
 
