@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
@@ -37,20 +38,20 @@ namespace SOLNOTEC.Tests
     }
 
     /// <summary>
-    /// A relay driver as a driver author writes one: the page is built, established and linked
+    /// A page's driver as a driver author writes one: the page is built, established and linked
     /// in the constructor, and each error-free configuration pass does what the LaMetric
     /// Extension does with its page.
     /// </summary>
-    public sealed class RelayDriver : CPLLCSDKExtension
+    public class PageDriver<TDevice, TPage> : CPLLCSDKExtension
+        where TDevice : SOLNOTECBaseDevice
+        where TPage : ICPLLCDevice, ICPLLCDeviceExtension
     {
-        public readonly RecordingRelay relay;
-        public readonly CPLLCSDKDeviceRelay page;
+        public readonly TPage page;
 
-        public RelayDriver(RecordingRelay device, CPLLCSDKDeviceSettings settings)
-            : base(new DriverControllerCreationArgs(), new DriverImplementationResources(), device, settings, "Relay")
+        protected PageDriver(TDevice device, CPLLCSDKDeviceSettings settings, Func<PageDriver<TDevice, TPage>, TPage> create)
+            : base(new DriverControllerCreationArgs(), new DriverImplementationResources(), device, settings, typeof(TDevice).Name)
         {
-            relay = device;
-            page = new CPLLCSDKDeviceRelay(this, device) { onConsole = toConsole, onException = onException };
+            page = create(this);
             Controllers.Add(page);
             page.establishAttributes(ApplyConfigurationItems);
             page.establishProperties();
@@ -83,45 +84,25 @@ namespace SOLNOTEC.Tests
         }
     }
 
-    public sealed class MediaPlayerDriver : CPLLCSDKExtension
+    public sealed class RelayDriver : PageDriver<RecordingRelay, CPLLCSDKDeviceRelay>
+    {
+        public readonly RecordingRelay relay;
+
+        public RelayDriver(RecordingRelay device, CPLLCSDKDeviceSettings settings)
+            : base(device, settings, owner => new CPLLCSDKDeviceRelay(owner, device) { onConsole = owner.toConsole, onException = owner.onException })
+        {
+            relay = device;
+        }
+    }
+
+    public sealed class MediaPlayerDriver : PageDriver<RecordingPlayer, CPLLCSDKDeviceMediaPlayer>
     {
         public readonly RecordingPlayer player;
-        public readonly CPLLCSDKDeviceMediaPlayer page;
 
         public MediaPlayerDriver(RecordingPlayer device, CPLLCSDKDeviceSettings settings)
-            : base(new DriverControllerCreationArgs(), new DriverImplementationResources(), device, settings, "Player")
+            : base(device, settings, owner => new CPLLCSDKDeviceMediaPlayer(owner, device) { onConsole = owner.toConsole, onException = owner.onException })
         {
             player = device;
-            page = new CPLLCSDKDeviceMediaPlayer(this, device) { onConsole = toConsole, onException = onException };
-            Controllers.Add(page);
-            page.establishAttributes(ApplyConfigurationItems);
-            page.establishProperties();
-            page.Link();
-        }
-
-        protected override ConfigurationItemErrors ApplyConfigurationItems(
-            DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
-        {
-            base.ApplyConfigurationItems(action, stepId, values);
-            if (eDict.Count == 0)
-            {
-                page.RetrieveAttributes();
-                page.establishActions();
-                page.establishEvents();
-                page.handleInitialization();
-                onEnd();
-            }
-            return handleApplyConfigurationItemsReturn();
-        }
-
-        public override void onInitialize() { page.updateUIInitialize(); }
-
-        public override void onUpdate() { page.updateUI(); }
-
-        public override void Dispose()
-        {
-            page.Dispose();
-            base.Dispose();
         }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+
 namespace SOLNOTEC.SDK.Device
 {
     /// <summary>
@@ -9,9 +12,19 @@ namespace SOLNOTEC.SDK.Device
     }
 
     /// <summary>
-    /// Marks a page controller that builds its page from UI controls on its owner.
+    /// A page controller's lifecycle as its driver runs it: established and linked once, then on
+    /// every error-free configuration pass retrieved, offered again and initialized.
     /// </summary>
-    public interface ICPLLCDeviceExtension
+    public interface ICPLLCDeviceExtension : IDisposable
     {
+        void establishAttributes(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func);
+        void establishProperties();
+        void Link();
+        void RetrieveAttributes();
+        void establishActions();
+        void establishEvents();
+        void handleInitialization();
+        void updateUIInitialize();
+        void updateUI();
     }
 }
