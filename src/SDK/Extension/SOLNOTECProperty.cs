@@ -11,20 +11,17 @@ namespace SOLNOTEC.SDK.Extension
 
         /// <summary>
         /// definition describes the property to the host (label, help, read-only, ranges); the
-        /// host stand-in reads only its value.
+        /// host stand-in reads only its value, so it is not kept.
         /// </summary>
         public SOLNOTECProperty(ICPLLCOwner owner, string key, params object[] definition)
         {
             _owner = owner;
             Key = key;
-            Definition = definition;
             // Published at once, so the host knows the property before its first value.
             _owner?.Base?.PropertyChangeTracker.SetValue(Key, _value);
         }
 
         public string Key { get; }
-
-        public object[] Definition { get; }
 
         public T Value
         {
