@@ -558,7 +558,7 @@ namespace SOLNOTEC.Devices {
 			JObject model = new JObject();
 			// Clamped, e.g. 150 gives 100 and -5 gives 0.
 			model["volume"] = Math.Max(0, Math.Min(100, volume));
-			return wire("PUT", "/api/v2/audio", model.ToString(Formatting.None), adoptVolume) != null;
+			return wire("PUT", "/api/v2/device/audio", model.ToString(Formatting.None), adoptVolume) != null;
 		}
 
 		/// <summary> Sets the display brightness, 0..100, adopting what the device reports back. </summary>
@@ -583,7 +583,7 @@ namespace SOLNOTEC.Devices {
 			onConsole?.Invoke("SOLNOTECLaMetric.setDisplay");
 			// The answer's success.data is adopted, so Brightness and BrightnessAuto show what the
 			// device accepted.
-			return wire("PUT", "/api/v2/display", model.ToString(Formatting.None), adoptBrightness) != null;
+			return wire("PUT", "/api/v2/device/display", model.ToString(Formatting.None), adoptBrightness) != null;
 		}
 
 		/// <summary> The settings object out of a PUT answer's success member. </summary>
@@ -610,13 +610,13 @@ namespace SOLNOTEC.Devices {
 		public bool NextApp() {
 			onConsole?.Invoke("SOLNOTECLaMetric.NextApp");
 			// No body, so wireCore sends "{}".
-			return wire("PUT", "/api/v2/display/next", null, null) != null;
+			return wire("PUT", "/api/v2/device/apps/next", null, null) != null;
 		}
 
 		/// <summary> Shows the previous app. </summary>
 		public bool PreviousApp() {
 			onConsole?.Invoke("SOLNOTECLaMetric.PreviousApp");
-			return wire("PUT", "/api/v2/display/previous", null, null) != null;
+			return wire("PUT", "/api/v2/device/apps/prev", null, null) != null;
 		}
 		#endregion
 	}

@@ -1,7 +1,7 @@
-// Stands in for the LaMetric clock: the part of its local API that SOLNOTECLaMetric uses - the
-// device state, notifications, audio, display and app cycling - on http://127.0.0.1:PORT/, with
-// HTTP Basic user "dev" and the key as password. State lives in memory and every answer is made
-// from it.
+// Stands in for the LaMetric clock: the part of its documented local API that SOLNOTECLaMetric
+// uses - the device state, notifications, audio, display and app cycling, at the paths the clock
+// serves - on http://127.0.0.1:PORT/, with HTTP Basic user "dev" and the key as password. State
+// lives in memory and every answer is made from it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,18 +109,18 @@ namespace Stubs {
         kept.RemoveAt(at);
         return new JObject { ["success"] = true };
       }
-      if (method == "PUT" && path == "/api/v2/audio") {
+      if (method == "PUT" && path == "/api/v2/device/audio") {
         JObject model = JObject.Parse(body);
         if (model["volume"] != null) volume = (int)model["volume"];
         return new JObject { ["success"] = new JObject { ["data"] = audio() } };
       }
-      if (method == "PUT" && path == "/api/v2/display") {
+      if (method == "PUT" && path == "/api/v2/device/display") {
         JObject model = JObject.Parse(body);
         if (model["brightness"] != null) brightness = (int)model["brightness"];
         if (model["brightness_mode"] != null) brightnessMode = (string)model["brightness_mode"];
         return new JObject { ["success"] = new JObject { ["data"] = display() } };
       }
-      if (method == "PUT" && (path == "/api/v2/display/next" || path == "/api/v2/display/previous")) return new JObject { ["success"] = true };
+      if (method == "PUT" && (path == "/api/v2/device/apps/next" || path == "/api/v2/device/apps/prev")) return new JObject { ["success"] = true };
       status = 404;
       return errors("no such endpoint: " + method + " " + path);
     }
