@@ -119,6 +119,31 @@ namespace SOLNOTEC.Tests
             }
         }
 
+        static string notificationPage(params (string, object)[] settings)
+        {
+            using (SOLNOTEC.SDK.LaMetric.Extension driver = Host.create())
+            {
+                Host.apply(driver, settings);
+                return (string)driver.PropertyChangeTracker.Values[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING];
+            }
+        }
+
+        [Fact]
+        public void listButtonsNameThePressActionTheyRegistered()
+        {
+            string html = notificationPage(("notifications1", "Hello,,i1,World"), ("notifications2", "Bye,,i2,Later"));
+
+            Assert.Contains("<Button id=\"I100\" label=\"{I100label}\" icon=\"{I100icon}\" buttonpress=\"I100\"", html);
+            Assert.Contains("<Button id=\"I101\" label=\"{I101label}\" icon=\"{I101icon}\" buttonpress=\"I101\"", html);
+        }
+
+        [Fact]
+        public void listPageHeaderShowsItsPinCode()
+        {
+            Assert.Contains("pin=\"false\"", notificationPage());
+            Assert.Contains("pin=\"true\"", notificationPage(("Pin20Code", "1234")));
+        }
+
         [Fact]
         public void interlockSetModeMovesCurrentAndRaisesNewUpThenPreviousDown()
         {

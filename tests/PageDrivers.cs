@@ -48,8 +48,8 @@ namespace SOLNOTEC.Tests
     {
         public readonly TPage page;
 
-        protected PageDriver(TDevice device, CPLLCSDKDeviceSettings settings, Func<PageDriver<TDevice, TPage>, TPage> create)
-            : base(new DriverControllerCreationArgs(), new DriverImplementationResources(), device, settings, typeof(TDevice).Name)
+        protected PageDriver(TDevice device, CPLLCSDKDeviceSettings settings, Func<PageDriver<TDevice, TPage>, TPage> create, DriverImplementationResources resources)
+            : base(new DriverControllerCreationArgs(), resources ?? new DriverImplementationResources(), device, settings, typeof(TDevice).Name)
         {
             page = create(this);
             Controllers.Add(page);
@@ -88,8 +88,8 @@ namespace SOLNOTEC.Tests
     {
         public readonly RecordingRelay relay;
 
-        public RelayDriver(RecordingRelay device, CPLLCSDKDeviceSettings settings)
-            : base(device, settings, owner => new CPLLCSDKDeviceRelay(owner, device) { onConsole = owner.toConsole, onException = owner.onException })
+        public RelayDriver(RecordingRelay device, CPLLCSDKDeviceSettings settings, DriverImplementationResources resources = null)
+            : base(device, settings, owner => new CPLLCSDKDeviceRelay(owner, device) { onConsole = owner.toConsole, onException = owner.onException }, resources)
         {
             relay = device;
         }
@@ -100,7 +100,7 @@ namespace SOLNOTEC.Tests
         public readonly RecordingPlayer player;
 
         public MediaPlayerDriver(RecordingPlayer device, CPLLCSDKDeviceSettings settings)
-            : base(device, settings, owner => new CPLLCSDKDeviceMediaPlayer(owner, device) { onConsole = owner.toConsole, onException = owner.onException })
+            : base(device, settings, owner => new CPLLCSDKDeviceMediaPlayer(owner, device) { onConsole = owner.toConsole, onException = owner.onException }, null)
         {
             player = device;
         }

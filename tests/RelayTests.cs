@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Crestron.DeviceDrivers.SDK;
 using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Data;
 using SOLNOTEC.SDK.Device;
@@ -17,7 +18,7 @@ namespace SOLNOTEC.Tests
         const string marker = SOLNOTECDevice.CSIG_SERIAL + "2";
         const string label = SOLNOTECDevice.CSIG_SERIAL + "5";
 
-        static RelayDriver create(bool isDevice = true, bool hasEnableDisable = false)
+        static RelayDriver create(bool isDevice = true, bool hasEnableDisable = false, DriverImplementationResources resources = null)
         {
             return new RelayDriver(new RecordingRelay() { Name = "Gate", isAvailable = true }, new CPLLCSDKDeviceSettings()
             {
@@ -26,7 +27,7 @@ namespace SOLNOTEC.Tests
                 promptPin = true,
                 hasEvents = true,
                 deviceEvents = new List<string>() { "Door Held" }
-            });
+            }, resources);
         }
 
         static object value(RelayDriver driver, string key)
@@ -84,6 +85,24 @@ namespace SOLNOTEC.Tests
                 driver.RunAction("EnableDisable0toggle");
                 Assert.Contains("<toggle", (string)value(driver, page));
                 Assert.Equal(string.Empty, value(driver, marker));
+            }
+        }
+
+        [Fact]
+        public void pageSwitchedOffStaysOffWithItsSwitchAfterARestart()
+        {
+            DriverImplementationResources resources = new DriverImplementationResources();
+            using (RelayDriver driver = create(hasEnableDisable: true, resources: resources))
+            {
+                Host.apply(driver);
+                driver.RunAction("EnableDisable0toggle");
+            }
+
+            using (RelayDriver driver = create(hasEnableDisable: true, resources: resources))
+            {
+                Host.apply(driver);
+                Assert.DoesNotContain("<toggle", (string)value(driver, page));
+                Assert.Equal(false, value(driver, "EnableDisable0state"));
             }
         }
 

@@ -215,7 +215,7 @@ namespace SOLNOTEC.SDK.Device
         public void enableDisableUI(bool state)
         {
             onConsole?.Invoke($"{SOLNOTECDevice.consoleHeader}enableDisableUI: {ent.Name}, state: {state}");
-            string page = CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom) +
+            string page = CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom, _settings.hasClick, _settings.hasTileOnly, _settings.hasPin) +
                 CPLLCSDKUIX.uiPageBegin(_settings.iconClose, true) +
                 (state ? _pinCode.createUI(15) +
                     CPLLCSDKUIX.uiControlGroupBegin(_list.Item, 12) + _list.createUI(15) + CPLLCSDKUIX.uiControlGroupEnd(12) : string.Empty) +

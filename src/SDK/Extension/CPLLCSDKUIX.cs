@@ -13,7 +13,8 @@ namespace SOLNOTEC.SDK.Extension
         public string uiText;
         public string icon;
         public bool active;
-        public bool hasAction;
+        // A button names the action it registers unless told otherwise.
+        public bool hasAction = true;
         public string actionParameters;
         public bool hasNavigation;
         public string navigation;
@@ -69,7 +70,6 @@ namespace SOLNOTEC.SDK.Extension
                 icon = icon,
                 uiFeedback = string.IsNullOrEmpty(feedback) ? label : feedback,
                 active = true,
-                hasAction = true,
                 noAttributes = true
             };
         }
