@@ -414,7 +414,7 @@ namespace SOLNOTEC.Support
                         continue;
                     }
 
-                    bool isCu = rawUrl == "Target/WEB/EVENTID";
+                    bool isCu = url == "Target/WEB/EVENTID";
 
                     // ------- V1 QUEUED PATH (forward decoded body) -------
                     if (!isCu)

@@ -233,6 +233,8 @@ namespace SOLNOTEC.SDK.Host {
       debugging.onException = onException;
       debugging.onConsole = isTesting ? toConsole : (Action<string>) null;
       debugging.onChanged = onDebuggingChanged;
+      // A switch on from the start raised no change, so its state is applied as a change would be.
+      if (debugging.isOn) onDebuggingChanged(true);
       debugging.alsoOn = debuggingSwitch;
       debugging.Start();
     }
