@@ -35,6 +35,15 @@ namespace SOLNOTEC.Tests
             return driver.PropertyChangeTracker.Values[key];
         }
 
+        // A page built without settings: no onException can be set while its constructor runs,
+        // so the driver building it must get the error instead of a half-built page.
+        [Fact]
+        public void pageThatCannotBeBuiltFailsItsDriver()
+        {
+            Assert.Throws<System.NullReferenceException>(() => new RelayDriver(new RecordingRelay() { Name = "Gate" }, null));
+            Assert.Throws<System.NullReferenceException>(() => new MediaPlayerDriver(new RecordingPlayer() { Name = "Den" }, null));
+        }
+
         [Fact]
         public void togglePressClosesThenOpensTheRelay()
         {

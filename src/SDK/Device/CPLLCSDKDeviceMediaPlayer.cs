@@ -125,7 +125,9 @@ namespace SOLNOTEC.SDK.Device
                 _nextButton = CreateButtonInstance(IDCONTROLBUTTONNEXT, CPLLCSDKUIX.CONTROL_NEXT, CPLLCSDKUIX.uiIconCSS(CPLLCSDKUIX.ICON_NEXT));
                 _miscLines = new CPLLCSDKExtensionUITextList(_owner, CPLLCSDKUIX.uiIconCSS(CPLLCSDKUIX.ICON_TEXT), 100, 12, false, false);
             }
-            catch (Exception ex) { onException?.Invoke($"Media Player '{_device?.Name}' Constructor exception", ex); }
+            // onException cannot be set before the constructor returns, so the creator gets the
+            // error instead of a half-built page.
+            catch (Exception ex) { onException?.Invoke($"Media Player '{_device?.Name}' Constructor exception", ex); throw; }
         }
 
         /// <summary>
@@ -163,8 +165,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void Dispose()
         {
-            // Members are disposed with ?. because the constructor may have stopped partway, and
-            // _enableDisable is optional.
+            // _enableDisable is optional, so it is disposed with ?. like the rest.
             _enableDisable?.Dispose();
             _screenHome?.Dispose();
             _pinCode?.Dispose();
@@ -810,7 +811,8 @@ namespace SOLNOTEC.SDK.Device
             if (!device.canControl)
                 lines.Add("Control locked");
 
-            string model = $"{device.Manufacturer} – {device.Model}".Trim();
+            // The dash goes too when either part is missing.
+            string model = $"{device.Manufacturer} – {device.Model}".Trim(' ', '–');
             if (model.Length > 0)
                 lines.Add(model);
 

@@ -141,6 +141,9 @@ namespace SOLNOTEC.SDK.Device
             catch (Exception ex)
             {
                 onException?.Invoke(CPLLCSTRINGS.Text[0xFFFF0266] + getDevice().Name + CPLLCSTRINGS.Text[0xFFFF07B6], ex);
+                // onException cannot be set before the constructor returns, so the creator gets
+                // the error instead of a half-built page.
+                throw;
             }
         }
 
