@@ -40,7 +40,7 @@ namespace SOLNOTEC.SDK.Device
         private readonly CPLLCSDKExtensionUIPinCode _pinCode;
         private readonly CPLLCSDKExtensionUIEnableDisable _enableDisable;
 
-        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = 10)
+        public CPLLCSDKDeviceButtonList(ICPLLCOwner owner, SOLNOTECListButtonsDevice device, string item, int number = CPLLCSDKExtensionUIButtonList.cMaximum)
         {
             dev = owner;
             ent = device;

@@ -251,7 +251,7 @@ namespace SOLNOTEC.SDK.Device
         public void licenseStateChanged(bool state)
         {
             onConsole?.Invoke($"{SOLNOTECDevice.consoleHeader}licenseStateChanged: {_device.Name}, state: {state}");
-            ((SOLNOTECProperty<bool>)_owner.Properties[SOLNOTECDevice.CSIG_DITO + SOLNOTEC.SDK.Device.SOLNOTECDevice.IX_LICENSED_OUT]).Value = state && _device.isAvailable;
+            ((SOLNOTECProperty<bool>)_owner.Properties[SOLNOTECDevice.CSIG_DITO + SOLNOTECDevice.IX_LICENSED_OUT]).Value = state && _device.isAvailable;
         }
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace SOLNOTEC.SDK.Device
 
                 // Created with Value true; update and updateUI then overwrite it from availability
                 // and license.
-                _owner.Properties[SOLNOTECDevice.CSIG_DITO + SOLNOTECDevice.IX_LICENSED_OUT] = new SOLNOTECProperty<bool>(_owner, (SOLNOTECDevice.CSIG_DITO + SOLNOTECDevice.IX_LICENSED_OUT), null, null, null, null,
+                _owner.Properties[SOLNOTECDevice.CSIG_DITO + SOLNOTECDevice.IX_LICENSED_OUT] = new SOLNOTECProperty<bool>(_owner, SOLNOTECDevice.CSIG_DITO + SOLNOTECDevice.IX_LICENSED_OUT, null, null, null, null,
                     false, true, false, null, null, null, null, null) { Value = true };
 
                 _enableDisable?.establishProperties();
@@ -413,13 +413,13 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke($"{SOLNOTECDevice.consoleHeader}enableDisableUI: {_device.Name}, state: {state}");
             // Enabled shows the full control page; disabled shows an empty page and closes the
             // header with the closed CSS class.
-            string b = state ? _uiValidPage() : _uiInvalidPage();
-            string g = state ? "" : CPLLCSDKUIX.CSS_CLOSED;
+            string page = state ? _uiValidPage() : _uiInvalidPage();
+            string headerCss = state ? "" : CPLLCSDKUIX.CSS_CLOSED;
             // Both page properties are pushed in one batch so the panel gets them together.
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(application: false))
             {
-                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING]).Value = b;
-                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_HEADER]).Value = g;
+                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING]).Value = page;
+                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_HEADER]).Value = headerCss;
             }
             _enableDisableProperties(state);
         }
@@ -467,19 +467,19 @@ namespace SOLNOTEC.SDK.Device
         void _enableDisableProperties(bool state)
         {
             // When disabled, the status text is blanked on both text properties.
-            string html = state ? _textState : string.Empty;
+            string text = state ? _textState : string.Empty;
             // The close icon is used only while playing and only if one is configured; otherwise
             // the open icon is shown.
             string icon = (_device.isPlaying && !string.IsNullOrEmpty(_settings.iconClose)) ? _settings.iconClose : _settings.iconOpen;
 
-            onConsole?.Invoke($"Media Player '{_device.Name}' _enableDisableProperties, text: {html}, icon: {icon}");
+            onConsole?.Invoke($"Media Player '{_device.Name}' _enableDisableProperties, text: {text}, icon: {icon}");
 
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(application: false))
             {
                 ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_ICON_OPEN]).Value = icon;
                 ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TITLE_WARNING]).Value = _settings.uiTitle;
-                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_CLOSED]).Value = html;
-                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_WARNING]).Value = html;
+                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_CLOSED]).Value = text;
+                ((SOLNOTECProperty<string>)_owner.Properties[SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_WARNING]).Value = text;
             }
         }
 
@@ -582,17 +582,17 @@ namespace SOLNOTEC.SDK.Device
         {
             string name = null, old = null;
             string text = null;
-            SOLNOTECMediaPlayerDevice i = _device;
+            SOLNOTECMediaPlayerDevice device = _device;
             // && binds tighter than ||, so this reads "stopped, or (kind known and title
             // non-empty)". While playing with no metadata the last-sent text is left alone, so an
             // item whose title arrives late still counts as a change.
-            bool active = _deviceStopped || i.kind != SOLNOTECMediaKind.none && !string.IsNullOrEmpty(i.title);
+            bool active = _deviceStopped || device.kind != SOLNOTECMediaKind.none && !string.IsNullOrEmpty(device.title);
             if (!_deviceUnavailable && active)
             {
                 // Stopped records an empty string. Example: after stop, "" is stored; when the
                 // next item starts, old is "" and text is "k:music|s:…|t:…", so a kind event fires
                 // for that item.
-                text = (!_deviceStopped) ? string.Format("k:{0}|s:{1}|t:{2}", i.kind, i.show, i.title) : string.Empty;
+                text = (!_deviceStopped) ? string.Format("k:{0}|s:{1}|t:{2}", device.kind, device.show, device.title) : string.Empty;
                 // The lock keeps the read and replace of _lastEventSent atomic against
                 // RetrieveAttributes clearing it.
                 lock (_conditionalLock)

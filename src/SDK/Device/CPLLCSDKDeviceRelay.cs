@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Defines the onConsole.
         /// </summary>
-        private Action<string> buk;
+        private Action<string> _onConsole;
 
         /// <summary>
         /// Defines the onException.
@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Gets the OnDebugLog.
         /// </summary>
-        public Action<string> onConsole { get { return (getOwner()?.isTesting ?? true) ? buk : null; } set { buk = value; } }
+        public Action<string> onConsole { get { return (getOwner()?.isTesting ?? true) ? _onConsole : null; } set { _onConsole = value; } }
 
         #endregion
 
@@ -50,32 +50,32 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Defines the ceScreen.
         /// </summary>
-        private CPLLCSDKExtensionUIScreen buo;
+        private CPLLCSDKExtensionUIScreen _screen;
 
         /// <summary>
         /// Defines the cePinCode.
         /// </summary>
-        private CPLLCSDKExtensionUIPinCode buq;
+        private CPLLCSDKExtensionUIPinCode _pinCode;
 
         /// <summary>
         /// Defines the ceToggle.
         /// </summary>
-        private CPLLCSDKExtensionUIToggle bur;
+        private CPLLCSDKExtensionUIToggle _toggle;
 
         /// <summary>
         /// Defines the ceEnableDisable.
         /// </summary>
-        private CPLLCSDKExtensionUIEnableDisable bup;
+        private CPLLCSDKExtensionUIEnableDisable _enableDisable;
 
         /// <summary>
         /// Defines the ceClose.
         /// </summary>
-        private CPLLCSDKUIXButton bus;
+        private CPLLCSDKUIXButton _closeButton;
 
         /// <summary>
         /// Defines the ceOpen.
         /// </summary>
-        private CPLLCSDKUIXButton but;
+        private CPLLCSDKUIXButton _openButton;
 
         /// <summary>
         /// Defines the ceDevice.
@@ -88,24 +88,24 @@ namespace SOLNOTEC.SDK.Device
         private bool buv;
 
         /// <summary>
-        /// Defines the _properties.
+        /// Defines the _eventKeys.
         /// </summary>
-        private readonly List<string> buu = new List<string>();
+        private readonly List<string> _eventKeys = new List<string>();
 
         /// <summary>
         /// Defines the _device.
         /// </summary>
-        private SOLNOTECRelayDevice bul;
+        private SOLNOTECRelayDevice _device;
 
         /// <summary>
         /// Defines the _owner.
         /// </summary>
-        private ICPLLCOwner bum;
+        private ICPLLCOwner _owner;
 
         /// <summary>
         /// Defines the _settings.
         /// </summary>
-        private CPLLCSDKDeviceSettings bun;
+        private CPLLCSDKDeviceSettings _settings;
 
         #endregion
 
@@ -156,7 +156,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         internal SOLNOTECRelayDevice getDevice()
         {
-            return bul;
+            return _device;
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="SOLNOTECRelayDevice"/>.</param>
         internal void setDevice(SOLNOTECRelayDevice _value)
         {
-            this.bul = _value;
+            this._device = _value;
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         internal ICPLLCOwner getOwner()
         {
-            return bum;
+            return _owner;
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="ICPLLCOwner"/>.</param>
         internal void setOwner(ICPLLCOwner _value)
         {
-            this.bum = _value;
+            this._owner = _value;
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         internal CPLLCSDKDeviceSettings getSettings()
         {
-            return bun;
+            return _settings;
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKDeviceSettings"/>.</param>
         internal void setSettings(CPLLCSDKDeviceSettings _value)
         {
-            this.bun = _value;
+            this._settings = _value;
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKExtensionUIScreen"/>.</returns>
         private CPLLCSDKExtensionUIScreen getExtensionUiScreen()
         {
-            return buo;
+            return _screen;
         }
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKExtensionUIScreen"/>.</param>
         private void setExtensionUiScreen(CPLLCSDKExtensionUIScreen _value)
         {
-            this.buo = _value;
+            this._screen = _value;
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKExtensionUIEnableDisable"/>.</returns>
         private CPLLCSDKExtensionUIEnableDisable getExtensionDeviceActiveToggle()
         {
-            return bup;
+            return _enableDisable;
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKExtensionUIEnableDisable"/>.</param>
         private void setExtensionDeviceActiveToggle(CPLLCSDKExtensionUIEnableDisable _value)
         {
-            this.bup = _value;
+            this._enableDisable = _value;
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKExtensionUIPinCode"/>.</returns>
         private CPLLCSDKExtensionUIPinCode getExtensionUiPin()
         {
-            return buq;
+            return _pinCode;
         }
 
         /// <summary>
@@ -253,7 +253,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKExtensionUIPinCode"/>.</param>
         private void setExtensionUiPin(CPLLCSDKExtensionUIPinCode _value)
         {
-            this.buq = _value;
+            this._pinCode = _value;
         }
 
         /// <summary>
@@ -262,7 +262,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKExtensionUIToggle"/>.</returns>
         private CPLLCSDKExtensionUIToggle getExtensionUiToggle()
         {
-            return bur;
+            return _toggle;
         }
 
         /// <summary>
@@ -271,7 +271,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKExtensionUIToggle"/>.</param>
         private void setExtensionUiToggle(CPLLCSDKExtensionUIToggle _value)
         {
-            this.bur = _value;
+            this._toggle = _value;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKUIXButton"/>.</returns>
         private CPLLCSDKUIXButton getExtensionCloseButton()
         {
-            return bus;
+            return _closeButton;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKUIXButton"/>.</param>
         private void setExtensionCloseButton(CPLLCSDKUIXButton _value)
         {
-            this.bus = _value;
+            this._closeButton = _value;
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace SOLNOTEC.SDK.Device
         /// <returns>The <see cref="CPLLCSDKUIXButton"/>.</returns>
         private CPLLCSDKUIXButton getExtensionOpenButton()
         {
-            return but;
+            return _openButton;
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace SOLNOTEC.SDK.Device
         /// <param name="_value">The <see cref="CPLLCSDKUIXButton"/>.</param>
         private void setExtensionOpenButton(CPLLCSDKUIXButton _value)
         {
-            this.but = _value;
+            this._openButton = _value;
         }
 
 
@@ -362,7 +362,7 @@ namespace SOLNOTEC.SDK.Device
                 {
                     // Extensions get the raw console callback, not onConsole, so their logging
                     // does not depend on the owner's testing flag.
-                    getExtensionDeviceActiveToggle().onConsole = buk;
+                    getExtensionDeviceActiveToggle().onConsole = _onConsole;
                     // Each Link call adds these handlers again. Calling Link twice makes every
                     // handler run twice.
                     getExtensionDeviceActiveToggle().onException += onException;
@@ -375,10 +375,10 @@ namespace SOLNOTEC.SDK.Device
                     enableDisableUI(true);
                 }
 
-                getExtensionUiScreen().onConsole = buk;
+                getExtensionUiScreen().onConsole = _onConsole;
                 getExtensionUiScreen().onException += onException;
 
-                getExtensionUiPin().onConsole = buk;
+                getExtensionUiPin().onConsole = _onConsole;
                 getExtensionUiPin().onException += onException;
                 // Lock and unlock handlers are attached after the pin's Link, so anything raised
                 // during that Link does not reach them.
@@ -386,7 +386,7 @@ namespace SOLNOTEC.SDK.Device
                 getExtensionUiPin().onPinLocked += OnPinStateChangeLocked;
                 getExtensionUiPin().onPinUnLocked += OnPinStateChangeUnLocked;
 
-                getExtensionUiToggle().onConsole = buk;
+                getExtensionUiToggle().onConsole = _onConsole;
                 getExtensionUiToggle().onException += onException;
                 // Toggle handlers are attached before its Link and setValue. Any events these
                 // raise already reach OnDeviceState and OnControlDeviceState.
@@ -563,11 +563,11 @@ namespace SOLNOTEC.SDK.Device
                 getExtensionUiPin()?.establishEvents();
 
                 // FirstInit Cleanup //
-                foreach (var _key in buu)
+                foreach (var _key in _eventKeys)
                 {
                     SOLNOTECEvent.Remove(getOwner(), _key);
                 }
-                buu.Clear();
+                _eventKeys.Clear();
 
                 // check Events //
                 if (!getSettings().hasEvents)
@@ -579,9 +579,9 @@ namespace SOLNOTEC.SDK.Device
                 getExtensionUiToggle()?.establishEvents();
 
                 // ctor //
-                foreach (var _value in getSettings().deviceEvents ?? new List<string> { })
+                foreach (var eventName in getSettings().deviceEvents ?? new List<string> { })
                 {
-                    var _key = createPropertyKey(_value);
+                    var _key = createEventKey(eventName);
 
                     // check empty //
                     if (_key == CPLLCSTRINGS.Text[0xFFFF0267])
@@ -590,14 +590,14 @@ namespace SOLNOTEC.SDK.Device
                     }
 
                     // check added //
-                    if (buu.Contains(_key))
+                    if (_eventKeys.Contains(_key))
                     {
                         continue;
                     }
 
                     // add //
-                    getOwner().Events[_key] = new SOLNOTECEvent(getOwner(), _key, _value, true);
-                    buu.Add(_key);
+                    getOwner().Events[_key] = new SOLNOTECEvent(getOwner(), _key, eventName, true);
+                    _eventKeys.Add(_key);
                 }
             }
             catch (Exception ex)
@@ -607,11 +607,11 @@ namespace SOLNOTEC.SDK.Device
         }
 
         /// <summary>
-        /// The createPropertyKey.
+        /// The createEventKey.
         /// </summary>
-        /// <param name="key">The key<see cref="string"/>.</param>
+        /// <param name="name">The name<see cref="string"/>.</param>
         /// <returns>The <see cref="string"/>.</returns>
-        private static string createPropertyKey(string key)
+        private static string createEventKey(string name)
         {
             // A key is a fixed prefix followed by only the letters and digits of the name. For
             // example, "Close Relay-1" gives the prefix plus "CloseRelay1". char.IsLetterOrDigit
@@ -619,7 +619,7 @@ namespace SOLNOTEC.SDK.Device
             var _key = new StringBuilder(CPLLCSTRINGS.Text[0xFFFF0267]);
             // A null name is treated as empty, so the key is the bare prefix. establishEvents
             // skips that key and deviceEvent never finds it in the list.
-            string _input = key ?? string.Empty;
+            string _input = name ?? string.Empty;
             for (int i = 0; i < _input.Length; i++)
             {
                 char _char = _input[i];
@@ -650,10 +650,10 @@ namespace SOLNOTEC.SDK.Device
                 }
 
                 // check device Event exists //
-                var _key = createPropertyKey(name);
+                var _key = createEventKey(name);
                 // An event fires only if this instance registered the key and the owner still
                 // holds it. A true return means the name was handled here; false means it was not.
-                if (!buu.Contains(_key) || !getOwner().Events.ContainsKey(_key))
+                if (!_eventKeys.Contains(_key) || !getOwner().Events.ContainsKey(_key))
                 {
                     return false;
                 }
@@ -875,7 +875,7 @@ namespace SOLNOTEC.SDK.Device
 
             // When neither close nor open is configured, locking forces the toggle on and
             // unlocking forces it off.
-            if (getSettings().hasClose == false && getSettings().hasOpen == false)
+            if (!getSettings().hasClose && !getSettings().hasOpen)
             {
                 getExtensionUiToggle().Value = true;
             }
@@ -892,13 +892,11 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(CPLLCSTRINGS.Text[0xFFFF0266] + getDevice().Name + CPLLCSTRINGS.Text[0xFFFF0E9C]);
             ((SOLNOTECProperty<string>)getOwner().Properties[CPLLCGUIDS.ce2_uiCurrent]).Value = getExtensionUiToggle().getLabel();
             getSettings().hasPin = getExtensionUiPin().hasPinCode;
+            if (!getSettings().hasClose && !getSettings().hasOpen)
             {
-                if (getSettings().hasClose == false && getSettings().hasOpen == false)
-                {
-                    getExtensionUiToggle().Value = false;
-                }
-                getExtensionUiToggle().resetUi();
+                getExtensionUiToggle().Value = false;
             }
+            getExtensionUiToggle().resetUi();
         }
 
         /// <summary>
@@ -939,7 +937,7 @@ namespace SOLNOTEC.SDK.Device
             onConsole?.Invoke(string.Format(CPLLCSTRINGS.Text[0xFFFF0F5E], CPLLCSTRINGS.Text[0xFFFF0266], getDevice().Name, state, getSettings().isDevice));
 
             // guard //
-            if (getSettings().isDevice == false)
+            if (!getSettings().isDevice)
             {
                 return;
             }

@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Extension
         // Public constructors
         //
 
-        public CPLLCSDKExtensionUIListInterlock(ICPLLCOwner owner, string type, int id, string item, int number = 10)
+        public CPLLCSDKExtensionUIListInterlock(ICPLLCOwner owner, string type, int id, string item, int number = cMaximum)
             : base(owner, type, id, item, number)
         {
             Prefix = "ListInterlock";
