@@ -105,7 +105,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(message);
         }
 
-        protected string ers()
+        protected string typeTag()
         {
             return " (" + typeName() + ") ";
         }
@@ -123,7 +123,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void updateUI(bool visible, bool enabled)
         {
-            onConsole?.Invoke(string.Format("{0}{1}updateUI visible {2} enabled {3}", Id, ers(), visible, enabled));
+            onConsole?.Invoke(string.Format("{0}{1}updateUI visible {2} enabled {3}", Id, typeTag(), visible, enabled));
             _visible = visible;
             _enabled = enabled;
             setProperty(pr("visible"), visible);
@@ -317,7 +317,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public virtual void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}{1}Link, testing {2}", Id, ers(), isTesting));
+            onConsole?.Invoke(string.Format("{0}{1}Link, testing {2}", Id, typeTag(), isTesting));
         }
 
         public virtual void establishAttributes()

@@ -122,19 +122,19 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.Dispose()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.Dispose()" + typeTag() + "Currently Empty");
         }
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.establishProperties()" + ers() + "Source:" + Source);
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.establishProperties()" + typeTag() + "Source:" + Source);
             base.establishProperties();
-            addProperty<string>(prLabel, null, null, false, null);
+            addProperty<string>(prLabel);
         }
 
         public override void establishActions()
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.establishActions(){1}hasAction:{2}", Id, ers(), hasAction));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.establishActions(){1}hasAction:{2}", Id, typeTag(), hasAction));
             // The old action is removed before the conditional add. Without this, clearing
             // hasAction after an earlier run would leave the previous action registered.
             removeAction(caCommand);
@@ -146,7 +146,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handleSelect(List<string> args)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.handleSelect(){1}isActive:{2}", Id, ers(), isActive));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.handleSelect(){1}isActive:{2}", Id, typeTag(), isActive));
 
             // Presses while inactive are dropped and neither event fires.
             if (!isActive)
@@ -161,7 +161,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.createUI(){1}indent:{2}", Id, ers(), indent));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListButton.createUI(){1}indent:{2}", Id, typeTag(), indent));
             // A null or empty Navigation omits both the navigation and its parameters. The action
             // and its parameters likewise appear only together, under hasAction.
             bool hasNavigation = !string.IsNullOrEmpty(Navigation);
@@ -180,7 +180,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.initializeUI()" + ers() + "Label:" + Label);
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.initializeUI()" + typeTag() + "Label:" + Label);
             setProperty(prLabel, Label);
         }
 
@@ -190,7 +190,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setLabel(string label)
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.setLabel()" + ers() + "label:" + label);
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListButton.setLabel()" + typeTag() + "label:" + label);
             // The field and the property are both updated so that a later initializeUI sends the
             // same label again.
             Label = label;

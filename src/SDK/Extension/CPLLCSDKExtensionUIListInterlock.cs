@@ -28,12 +28,12 @@ namespace SOLNOTEC.SDK.Extension
         /// Returns the stored id. raisePressed stores the down ("qn") id of the last pressed button
         /// here.
         /// </summary>
-        private string eventIdUp()
+        private string previousIdDown()
         {
             return lastEventId;
         }
 
-        private void eventIdUp(string id)
+        private void previousIdDown(string id)
         {
             lastEventId = id;
         }
@@ -65,16 +65,16 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.retrieveAttributes()" + ers() + "Currently empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.retrieveAttributes()" + typeTag() + "Currently empty");
             base.retrieveAttributes();
             // The stored id is seeded from Last only when that button exists. Otherwise it is
             // null, so the first press raises no previous event.
-            eventIdUp(find(Last) == null ? null : eventIdDown(Last));
+            previousIdDown(find(Last) == null ? null : eventIdDown(Last));
         }
 
         public void setMode(string mode)
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.setMode()" + ers() + "mode:" + mode);
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.setMode()" + typeTag() + "mode:" + mode);
             CPLLCSDKExtensionUIButton b = find(mode);
             // An unknown mode is ignored and the selection stays as it was.
             if (b != null)
@@ -85,7 +85,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void restore()
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListInterlock.restore(){1}mode:{2} isActive:{3}", new object[] { Id, ers(), Last, isActive }));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListInterlock.restore(){1}mode:{2} isActive:{3}", Id, typeTag(), Last, isActive));
 
             // Last is preferred. Otherwise the first button with hasEnable is pressed, and if
             // there is none, nothing is pressed.
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishEvents()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.establishEvents()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListInterlock.establishEvents()" + typeTag() + "Currently Empty");
             List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
 
             // Only usePress buttons publish events, each as a pair: text "Heat" gives "Heat Up"
@@ -125,19 +125,19 @@ namespace SOLNOTEC.SDK.Extension
 
         protected override void raisePressed(int index)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListInterlock.raisePressed(){1}previous:{2} current:{3}", new object[] { Id, ers(), eventIdUp(), index }));
-            string interalIdDown = eventIdDown(index);
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListInterlock.raisePressed(){1}previous:{2} current:{3}", Id, typeTag(), previousIdDown(), index));
+            string idDown = eventIdDown(index);
             raiseEvent(eventIdUp(index));
 
             // Pressing the same button again skips this event. An id that was never published is
             // also skipped.
-            if (eventIdUp() != interalIdDown && hasEvent(eventIdUp()))
+            if (previousIdDown() != idDown && hasEvent(previousIdDown()))
             {
-                raiseEvent(eventIdUp());
+                raiseEvent(previousIdDown());
             }
 
             // The stored id is kept for the next selection change.
-            eventIdUp(interalIdDown);
+            previousIdDown(idDown);
         }
     }
 }

@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Extension
             get { return _buttons; }
         }
 
-        private void Buttons_set(List<CPLLCSDKExtensionUIButton> value)
+        private void setButtons(List<CPLLCSDKExtensionUIButton> value)
         {
             _buttons = value;
         }
@@ -94,7 +94,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.Dispose()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.Dispose()" + typeTag() + "Currently Empty");
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
             {
@@ -104,7 +104,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Link(bool isTesting = false)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.Link(){1}Testing:{2}", Id, ers(), isTesting));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.Link(){1}Testing:{2}", Id, typeTag(), isTesting));
             base.Link(isTesting);
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishAttributes()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishAttributes()" + typeTag() + "Currently Empty");
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
             {
@@ -143,7 +143,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void retrieveAttributes()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.retrieveAttributes()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.retrieveAttributes()" + typeTag() + "Currently Empty");
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
             {
@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishProperties()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishProperties()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishProperties()" + typeTag() + "Currently Empty");
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
             {
@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishActions()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishActions()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.establishActions()" + typeTag() + "Currently Empty");
 
             foreach (CPLLCSDKExtensionUIButton button in Buttons)
             {
@@ -175,13 +175,13 @@ namespace SOLNOTEC.SDK.Extension
 
         protected virtual void handlePress(int index)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.handlePress(){1}index:{2}", Id, ers(), index));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.handlePress(){1}index:{2}", Id, typeTag(), index));
             onButtonPressed?.Invoke(index);
         }
 
         public override string createUI(int indent = 15)
         {
-            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.createUI(){1}indent:{2}", Id, ers(), indent));
+            onConsole?.Invoke(string.Format("{0}-->CPLLCSDKExtensionUIListNavigation.createUI(){1}indent:{2}", Id, typeTag(), indent));
             StringBuilder sb = new StringBuilder();
             // Only buttons with hasAssigned are emitted, and if none are assigned the result is an
             // empty string.
@@ -195,7 +195,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void initializeUI()
         {
-            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.initializeUI()" + ers() + "Currently Empty");
+            onConsole?.Invoke(Id + "-->CPLLCSDKExtensionUIListNavigation.initializeUI()" + typeTag() + "Currently Empty");
 
             // Properties and actions are set up for every button, but only assigned buttons are
             // initialized here.

@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void Dispose()
         {
-            onConsole?.Invoke(Id + ers() + "Dispose");
+            onConsole?.Invoke(Id + typeTag() + "Dispose");
             lock (_gate)
             {
                 _relock?.Dispose();
@@ -55,7 +55,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke(Id + ers() + "establishAttributes " + getSettings().promptPin);
+            onConsole?.Invoke(Id + typeTag() + "establishAttributes " + getSettings().promptPin);
             if (getSettings().promptPin)
             {
                 getOwner().nodeDevice.addString(pr("Code"), "PIN Code", "The code that unlocks the page of " + _name + ", empty for none", string.Empty, false, true);
@@ -67,7 +67,7 @@ namespace SOLNOTEC.SDK.Extension
             _code = getSettings().promptPin ? getOwner().nodeDevice.getString(pr("Code")) ?? string.Empty : string.Empty;
             // A code set or cleared shows at once: the page initializes its controls only once.
             setProperty(pr("locked"), isLocked);
-            onConsole?.Invoke(Id + ers() + "retrieveAttributes hasPinCode " + hasPinCode);
+            onConsole?.Invoke(Id + typeTag() + "retrieveAttributes hasPinCode " + hasPinCode);
         }
 
         public override void establishProperties()
@@ -120,7 +120,7 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         public void timerExtend()
         {
-            onConsole?.Invoke(Id + ers() + "timerExtend");
+            onConsole?.Invoke(Id + typeTag() + "timerExtend");
             lock (_gate)
             {
                 if (isLocked || _relock == null)
@@ -133,7 +133,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void enter(List<string> args)
         {
-            onConsole?.Invoke(Id + ers() + "enter");
+            onConsole?.Invoke(Id + typeTag() + "enter");
             // A wrong code leaves the page as it is.
             if (!isLocked || args == null || args.Count == 0 || args[0] != _code)
             {
@@ -149,7 +149,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void relock()
         {
-            onConsole?.Invoke(Id + ers() + "relock");
+            onConsole?.Invoke(Id + typeTag() + "relock");
             lock (_gate)
             {
                 if (_locked)

@@ -22,7 +22,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public override void establishAttributes()
         {
-            onConsole?.Invoke(Id + ers() + "establishAttributes");
+            onConsole?.Invoke(Id + typeTag() + "establishAttributes");
             CPLLCSDKDeviceSettings s = getSettings();
             if (s.promptScreen)
             {
@@ -46,7 +46,7 @@ namespace SOLNOTEC.SDK.Extension
             s.hasRoom = s.promptScreen ? chosen("Room") : s.defRoom;
             s.hasClick = s.promptClick ? chosen("Click") : s.defClick;
             s.hasTileOnly = s.promptTileOnly ? chosen("TileOnly") : s.defTileOnly;
-            onConsole?.Invoke(string.Format("{0}{1}retrieveAttributes home {2} room {3} click {4} tileOnly {5}", Id, ers(), s.hasHome, s.hasRoom, s.hasClick, s.hasTileOnly));
+            onConsole?.Invoke(string.Format("{0}{1}retrieveAttributes home {2} room {3} click {4} tileOnly {5}", Id, typeTag(), s.hasHome, s.hasRoom, s.hasClick, s.hasTileOnly));
         }
 
         private void offer(string name, string label, bool defaultValue)

@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setLines(List<string> lines)
         {
-            onConsole?.Invoke(Id + ers() + "setLines " + (lines?.Count ?? 0));
+            onConsole?.Invoke(Id + typeTag() + "setLines " + (lines?.Count ?? 0));
             _lines = lines ?? new List<string>();
             initializeUI();
         }

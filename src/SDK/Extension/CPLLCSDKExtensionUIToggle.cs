@@ -39,7 +39,7 @@ namespace SOLNOTEC.SDK.Extension
 
         public void setValue(bool value)
         {
-            onConsole?.Invoke(Id + ers() + "setValue " + value);
+            onConsole?.Invoke(Id + typeTag() + "setValue " + value);
             Value = value;
             resetUi();
         }
@@ -113,7 +113,7 @@ namespace SOLNOTEC.SDK.Extension
 
         private void press()
         {
-            onConsole?.Invoke(Id + ers() + "press, active " + isActive);
+            onConsole?.Invoke(Id + typeTag() + "press, active " + isActive);
             if (!isActive || _readOnly)
             {
                 return;

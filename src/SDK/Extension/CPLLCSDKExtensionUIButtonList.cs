@@ -65,9 +65,9 @@ namespace SOLNOTEC.SDK.Extension
 
         private string _repeatName = "Repeat";
 
-        private string sNew;
+        private string _compactItem;
 
-        private string sButton;
+        private string _parameterName;
 
         /// <summary>
         /// These are staged by setItems and take effect only at the next retrieveAttributes, when
@@ -91,7 +91,7 @@ namespace SOLNOTEC.SDK.Extension
             string item,
             int number = cMaximum)
         {
-            // A blank item is rejected; sNew[0] below also needs at least one character.
+            // A blank item is rejected; _compactItem[0] below also needs at least one character.
             if (string.IsNullOrWhiteSpace(item))
             {
                 throw new ArgumentException(
@@ -107,13 +107,13 @@ namespace SOLNOTEC.SDK.Extension
 
             setNumber(Math.Max(0, Math.Min(number, cLimit)));
             setItem(item.Trim());
-            sNew = CPLLCSDKUIX.uiRemoveSpaces(Item);
-            // Lowercases only the first character. For example, if sNew is "SourceInput", sButton
+            _compactItem = CPLLCSDKUIX.uiRemoveSpaces(Item);
+            // Lowercases only the first character. For example, if _compactItem is "SourceInput", _parameterName
             // is "sourceInput" and ioText(0) is "sourceInput1".
-            sButton = string.Format(
+            _parameterName = string.Format(
                 "{0}{1}",
-                char.ToLowerInvariant(sNew[0]),
-                sNew.Substring(1));
+                char.ToLowerInvariant(_compactItem[0]),
+                _compactItem.Substring(1));
 
             // The length sets how many columns each row has, with a minimum of 2. Column 0 becomes
             // the button text and column 1 its icon.
@@ -289,8 +289,8 @@ namespace SOLNOTEC.SDK.Extension
 
         public string ioText(int index)
         {
-            // Positions are shown 1-based: index 0 gives sButton + "1".
-            return string.Format("{0}{1}", sButton, index + 1);
+            // Positions are shown 1-based: index 0 gives _parameterName + "1".
+            return string.Format("{0}{1}", _parameterName, index + 1);
         }
 
         public string ioLabel(int index)
@@ -302,7 +302,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return "button" + sNew;
+                return "button" + _compactItem;
             }
         }
 
@@ -310,7 +310,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return "button" + sNew + "Key";
+                return "button" + _compactItem + "Key";
             }
         }
 
@@ -318,7 +318,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return "select" + sNew;
+                return "select" + _compactItem;
             }
         }
 
@@ -334,7 +334,7 @@ namespace SOLNOTEC.SDK.Extension
         {
             get
             {
-                return sButton;
+                return _parameterName;
             }
         }
 
@@ -371,10 +371,10 @@ namespace SOLNOTEC.SDK.Extension
             foreach (var it in Buttons)
             {
                 // Copy for uses.
-                int j = it.Value.index;
+                int index = it.Value.index;
                 it.onConsole = forwardConsole;
                 it.onException = onException;
-                it.onButtonPressed = () => handlePress(j);
+                it.onButtonPressed = () => handlePress(index);
             }
         }
 
@@ -486,17 +486,17 @@ namespace SOLNOTEC.SDK.Extension
         /// </summary>
         private string[] deviceValues(int index, int length)
         {
-            string[] tmp = new string[length];
+            string[] row = new string[length];
             for (int i = 0; i < length; i++)
             {
                 // Missing or null entries become empty strings, so every row has exactly length
                 // columns.
-                tmp[i] = (index < _deviceItems.Count && i < _deviceItems[index].Length)
+                row[i] = (index < _deviceItems.Count && i < _deviceItems[index].Length)
                     ? (_deviceItems[index][i]?.Trim() ?? string.Empty)
                     : string.Empty;
             }
 
-            return tmp;
+            return row;
         }
 
         /// <summary>
@@ -558,14 +558,14 @@ namespace SOLNOTEC.SDK.Extension
 
         public string getLabel()
         {
-            CPLLCSDKExtensionUIButton i = find(Last);
-            return i != null ? i.Value.text : string.Empty;
+            CPLLCSDKExtensionUIButton button = find(Last);
+            return button != null ? button.Value.text : string.Empty;
         }
 
         public string getIcon()
         {
-            CPLLCSDKExtensionUIButton i = find(Last);
-            return i != null ? i.Value.icon : string.Empty;
+            CPLLCSDKExtensionUIButton button = find(Last);
+            return button != null ? button.Value.icon : string.Empty;
         }
 
 
@@ -601,7 +601,7 @@ namespace SOLNOTEC.SDK.Extension
             onConsole?.Invoke(Id + ": " + typeName() + " (retrieve)");
             List<DriverEntityAvailableValue> available = new List<DriverEntityAvailableValue>();
             // At least 2 columns, so ar[0] and ar[1] always exist.
-            int l = Math.Max(2, Parameters?.Length ?? 0);
+            int columns = Math.Max(2, Parameters?.Length ?? 0);
 
             // Keys as they came with the values.
             _keys = _deviceKeys.ToList();
@@ -610,8 +610,8 @@ namespace SOLNOTEC.SDK.Extension
             {
                 int i = it.Value.index;
                 string[] ar = fromDevice
-                    ? deviceValues(i, l)
-                    : getParameters(ioText(i), l);
+                    ? deviceValues(i, columns)
+                    : getParameters(ioText(i), columns);
                 it.Value.text = ar[0];
                 it.Value.uiText = it.Value.text;
                 it.Value.icon = ar[1];
@@ -643,14 +643,11 @@ namespace SOLNOTEC.SDK.Extension
                     ? (getSaved(ioSaveKey, string.Empty) ?? string.Empty)
                     : string.Empty;
 
-            string at = val;
-
             // Track by key if device sent one and it is still present, other than position.
-            Last = at == string.Empty ? (int)getSaved(ioSave, 0L) - 1 : _keys.IndexOf(at);
+            Last = val == string.Empty ? (int)getSaved(ioSave, 0L) - 1 : _keys.IndexOf(val);
 
-            CPLLCSDKExtensionUIButton it2 = find(Last);
             // A restored position that is out of range or now inactive is cleared.
-            if (it2 == null)
+            if (find(Last) == null)
             {
                 Last = -1;
             }
@@ -732,12 +729,12 @@ namespace SOLNOTEC.SDK.Extension
         private void selectRepeated(string text, long times)
         {
             onConsole?.Invoke(string.Format("{0} ({1}) select {2} with (times {3}).", Id, typeName(), text, times));
-            CPLLCSDKExtensionUIButton i = find(text);
-            if (i != null)
+            CPLLCSDKExtensionUIButton button = find(text);
+            if (button != null)
             {
                 // The count is clamped to 1..max(1, Repeat). With Repeat 5, times 9 gives 5 and
                 // times 0 gives 1. With Repeat 0 it is always 1.
-                handlePress(i.Value.index, (int)Math.Max(1, Math.Min(Math.Max(1, Repeat), times)));
+                handlePress(button.Value.index, (int)Math.Max(1, Math.Min(Math.Max(1, Repeat), times)));
             }
         }
 
