@@ -20,15 +20,15 @@ namespace SOLNOTEC.BaseClass
       double result = ( raw - deviceMin )/( deviceMax - deviceMin );
       if ( result < 0 )
         return 0;
-      if ( result > 1f )
-        return 1.0f;
+      if ( result > 1 )
+        return 1.0;
       return result;
     }
 
     public long toDevice( double value )
     {
       if ( value < 0 ) value = 0;
-      if ( value > 1.0f ) value = 1.0f;
+      if ( value > 1.0 ) value = 1.0;
       // Example: 0.5 on 0 to 255 gives 127.5, which rounds away from zero to 128.
       return (long)Math.Round( deviceMin + value * ( deviceMax - deviceMin ), MidpointRounding.AwayFromZero );
     }

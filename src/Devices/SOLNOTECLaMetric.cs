@@ -249,17 +249,17 @@ namespace SOLNOTEC.Devices {
 		#region Wire
 
 		/// <summary> Runs one request and reads the outcome. Returns the body when it
-		/// succeeded, null otherwise, reporting the error through commitLink. whenRefused,
+		/// succeeded, null otherwise, reporting the error through commitLink. whenSucceeded,
 		/// when given, is handed the body of a successful answer. Locks httpLock. </summary>
-		private string wire(string method, string path, string body, Action<string> whenRefused) {
+		private string wire(string method, string path, string body, Action<string> whenSucceeded) {
 			onConsole?.Invoke("SOLNOTECLaMetric.wire: " + method + " " + path);
 			string error = null;
 			bool invalidKey = false;
 			string result = null;
 			lock (httpLock) {
-				// whenRefused runs inside the lock, so the adopted state matches this answer. If
+				// whenSucceeded runs inside the lock, so the adopted state matches this answer. If
 				// it throws, onException gets the exception and the body is still returned.
-				try { result = wireCore(method, path, body, ref error, ref invalidKey); if (result != null && whenRefused != null) whenRefused(result); }
+				try { result = wireCore(method, path, body, ref error, ref invalidKey); if (result != null && whenSucceeded != null) whenSucceeded(result); }
 				catch (Exception ex) { onException?.Invoke("SOLNOTECLaMetric.wire: " + method + " " + path, ex); }
 			}
 			commitLink(error, invalidKey);
@@ -295,9 +295,9 @@ namespace SOLNOTEC.Devices {
 			try {
 				// Only a JSON object body is searched for errors[0].message; anything else adds no
 				// detail.
-				if (string.IsNullOrEmpty(content) || content.TrimStart().StartsWith("{") == false) return string.Empty;
-				JArray them = JObject.Parse(content)["errors"] as JArray;
-				string message = text(them != null && them.Count > 0 ? them[0] as JObject : null, "message");
+				if (string.IsNullOrEmpty(content) || !content.TrimStart().StartsWith("{")) return string.Empty;
+				JArray errors = JObject.Parse(content)["errors"] as JArray;
+				string message = text(errors != null && errors.Count > 0 ? errors[0] as JObject : null, "message");
 				return message.Length == 0 ? string.Empty : " - " + message;
 			}
 			catch (Exception ex) { onConsole?.Invoke("SOLNOTECLaMetric.detailOf failed: " + ex.Message); return string.Empty; }
@@ -587,7 +587,7 @@ namespace SOLNOTEC.Devices {
 		}
 
 		/// <summary> The settings object out of a PUT answer's success member. </summary>
-		private JObject displayOf(string body) {
+		private JObject dataOf(string body) {
 			try {
 				JObject result = JObject.Parse(body)["success"] as JObject;
 				// null when success or data is missing, and adoption then keeps the previous
@@ -598,10 +598,10 @@ namespace SOLNOTEC.Devices {
 		}
 
 		/// <summary> Adopts a PUT /audio answer into the state. </summary>
-		private void adoptVolume(string body) { adoptAudio(displayOf(body)); }
+		private void adoptVolume(string body) { adoptAudio(dataOf(body)); }
 
 		/// <summary> Adopts a PUT /display answer into the state. </summary>
-		private void adoptBrightness(string body) { adoptDisplay(displayOf(body)); }
+		private void adoptBrightness(string body) { adoptDisplay(dataOf(body)); }
 		#endregion
 
 		#region App cycling

@@ -31,10 +31,10 @@ namespace SOLNOTEC.License {
 		Assembly assembly;
 		string module;
 		bool force;
-		SOLNOTECFileFlag fileFlag;
+		SOLNOTECFileFlag assemblyFlag;
 		SOLNOTECFileFlag licenseFlag;
-		SOLNOTECPolling changed;
-		bool wasOn;
+		SOLNOTECPolling alsoOnPolling;
+		bool lastAlsoOn;
 		bool finished;
 		/// <summary>
 		/// Guards on and the decision to switch. onChanged is raised outside it.
@@ -65,8 +65,8 @@ namespace SOLNOTEC.License {
 			onConsole?.Invoke("SOLNOTECDebugSwitch.Dispose");
 			// Set first so a poll or flag event arriving during Dispose returns early.
 			finished = true;
-			changed?.Dispose();
-			fileFlag?.Dispose();
+			alsoOnPolling?.Dispose();
+			assemblyFlag?.Dispose();
 			licenseFlag?.Dispose();
 			Logger?.Stop();
 		}
@@ -82,21 +82,21 @@ namespace SOLNOTEC.License {
 			if (version == string.Empty) version = SOLNOTECLicenseFiles.unreadable;
 			onConsole?.Invoke("SOLNOTECDebugSwitch: " + name);
 			if (force) CrestronConsole.PrintLine(module + " " + version + " needs no license while it is debugged");
-			fileFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.licenseDir, name);
+			assemblyFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.licenseDir, name);
 			licenseFlag = new SOLNOTECFileFlag(SOLNOTECLicenseFiles.licenseDir, SOLNOTECLicenseFiles.licenseFileName); //one FileFlag per path
-			foreach (SOLNOTECFileFlag f in new SOLNOTECFileFlag[] { fileFlag, licenseFlag }) {
+			foreach (SOLNOTECFileFlag f in new SOLNOTECFileFlag[] { assemblyFlag, licenseFlag }) {
 				f.onException = delegate(string note, Exception exception) { gotException(note, exception); };
-				// Every flag change goes to isStarted, which recomputes from all sources together
+				// Every flag change goes to recompute, which works from all sources together
 				// instead of trusting b.
-				f.onChanged = delegate(bool b) { isStarted(b); };
+				f.onChanged = delegate(bool b) { recompute(b); };
 				f.Start();
 			}
 			if (alsoOn == null) return; //nothing to poll
-			changed = new SOLNOTECPolling();
-			changed.lowPriority = false;
-			changed.onException = delegate(string note, Exception exception) { pollingException(note, exception); };
-			changed.onTimedout = delegate() { check(); };
-			changed.Start(30);
+			alsoOnPolling = new SOLNOTECPolling();
+			alsoOnPolling.lowPriority = false;
+			alsoOnPolling.onException = delegate(string note, Exception exception) { pollingException(note, exception); };
+			alsoOnPolling.onTimedout = delegate() { check(); };
+			alsoOnPolling.Start(30);
 			// Checked once now, instead of waiting for the first timeout.
 			check();
 		}
@@ -107,13 +107,13 @@ namespace SOLNOTEC.License {
 //	*********************************************************
 		void check() {
 			if (finished) return;
-			bool pending = false;
-			try { pending = alsoOn?.Invoke() ?? false; }
+			bool reported = false;
+			try { reported = alsoOn?.Invoke() ?? false; }
 			catch (Exception exception) { onException?.Invoke("SOLNOTECDebugSwitch: alsoOn", exception); }
 			// Only a change in alsoOn's answer acts; an exception from alsoOn counts as false.
-			if (pending == wasOn) return;
-			wasOn = pending;
-			isStarted();
+			if (reported == lastAlsoOn) return;
+			lastAlsoOn = reported;
+			recompute();
 		}
 
 //	*********************************************************
@@ -128,13 +128,13 @@ namespace SOLNOTEC.License {
 /// prints the change to the console and reports it through onChanged. gate keeps two
 /// callers from switching it at once. </summary>
 //	*********************************************************
-		void isStarted() {
+		void recompute() {
 			onConsole?.Invoke("SOLNOTECDebugSwitch.isStarted");
 			if (finished) return;
 			bool want;
 			lock(gate) {
 				// Any one source keeps the trace on; with force it never goes off.
-				want = force || wasOn || (fileFlag?.isSet ?? false) || (licenseFlag?.isSet ?? false);
+				want = force || lastAlsoOn || (assemblyFlag?.isSet ?? false) || (licenseFlag?.isSet ?? false);
 				// Nothing is printed or reported unless the state really changes.
 				if (want == isOn) return;
 				CrestronConsole.PrintLine(module + " " + version + " debugging " + (want ? "ON" : "off"));
@@ -153,11 +153,11 @@ namespace SOLNOTEC.License {
 		void startLogging() {
 			Logger.Start();
 			// A displayMessage the host set is kept.
-			if (Logger.displayMessage == null) Logger.displayMessage = new Action<string>(log);
+			if (Logger.displayMessage == null) Logger.displayMessage = log;
 		}
 
 		void gotException(string note, Exception exception) { onException?.Invoke(note, exception); }
-		void isStarted(bool b) { isStarted(); }
+		void recompute(bool b) { recompute(); }
 		void pollingException(string note, Exception exception) { onException?.Invoke(note, exception); }
 		void log(string message) { CrestronConsole.PrintLine(module + " " + message); }
 	}

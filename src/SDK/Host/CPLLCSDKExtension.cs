@@ -26,7 +26,7 @@ namespace SOLNOTEC.SDK.Host {
     bool _nativePools;
     SOLNOTECPolling linkPolling;
     /// <summary>
-    /// Every isDisposed call increments this. A scheduled retry holding an older ID is stale and
+    /// Every stopLinking call increments this. A scheduled retry holding an older ID is stale and
     /// does nothing.
     /// </summary>
     int linkPollingID;
@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK.Host {
     /// Only Dispose sets this. Once it is true, linkAgain and any pending retry return without
     /// linking.
     /// </summary>
-    volatile bool linkOkay;
+    volatile bool linkDisposed;
     bool firstApply = true;
     bool inlineError;
 
@@ -125,7 +125,7 @@ namespace SOLNOTEC.SDK.Host {
 
       licenseKey?.Dispose();
       debugging?.Dispose();
-      isDisposed(true);
+      stopLinking(true);
 
       SOLNOTECPolling.release(this);
       base.Dispose();
@@ -139,7 +139,7 @@ namespace SOLNOTEC.SDK.Host {
     protected void linkAgain(Action link) {
       onConsole?.Invoke("Host entering linkAgain");
       lock (linkLock) {
-        if (linkOkay) {
+        if (linkDisposed) {
           return;
         }
 
@@ -178,7 +178,7 @@ namespace SOLNOTEC.SDK.Host {
       onConsole?.Invoke($"  linkAgain fired: {ID}");
 
       lock (linkLock) {
-        if (linkOkay ||
+        if (linkDisposed ||
             ID != linkPollingID) {
           return;
         }
@@ -205,15 +205,15 @@ namespace SOLNOTEC.SDK.Host {
     /// </summary>
     protected void linkDone() {
       onConsole?.Invoke("Host entering linkDone");
-      isDisposed(false);
+      stopLinking(false);
     }
-    void isDisposed(bool value) {
-      onConsole?.Invoke($"  isDisposed {value}");
+    void stopLinking(bool disposing) {
+      onConsole?.Invoke($"  isDisposed {disposing}");
       
       SOLNOTECPolling toDispose;
       lock (linkLock) {
-        if (value) {
-          linkOkay = true;
+        if (disposing) {
+          linkDisposed = true;
         }
         linkPollingID++;
 
@@ -376,15 +376,15 @@ namespace SOLNOTEC.SDK.Host {
       CPLLCIO.invalidIPAddress(eDict, nd);
     }
     protected void invalidUsernamePassword() {
-      onConsole?.Invoke($"Host enter invalidUsernamePassword");
+      onConsole?.Invoke("Host enter invalidUsernamePassword");
       CPLLCIO.invalidUsernamePassword(eDict, nd);
     }
     protected void invalidToken() {
-      onConsole?.Invoke($"Host enter invalidToken");
+      onConsole?.Invoke("Host enter invalidToken");
       CPLLCIO.invalidToken(eDict, nd);
     }
     protected void invalidURL() {
-      onConsole?.Invoke($"Host enter invalidURL");
+      onConsole?.Invoke("Host enter invalidURL");
       CPLLCIO.invalidURL(eDict, nd);
     }
 

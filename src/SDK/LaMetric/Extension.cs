@@ -27,7 +27,7 @@ namespace SOLNOTEC.SDK.LaMetric {
 
     readonly object connectionLock = new object();
     string host = string.Empty;
-    int port = 8080;
+    int port = SOLNOTECLaMetric.defPort;
     string token = string.Empty;
 
     string lastError = string.Empty;
@@ -44,7 +44,7 @@ namespace SOLNOTEC.SDK.LaMetric {
           createDevice(),
           createSettings(), "LaMetric") {
       try {
-        onConsole?.Invoke($"Extension enter constructor: {"LaMetric"}, isTesting {isTesting}");
+        onConsole?.Invoke($"Extension enter constructor: LaMetric, isTesting {isTesting}");
 
         // * support devices
         //
@@ -138,7 +138,7 @@ namespace SOLNOTEC.SDK.LaMetric {
         
         isTcp = true,
         defHost = string.Empty,
-        defPort = 8080,
+        defPort = SOLNOTECLaMetric.defPort,
         
         hasLogin = false,
         
@@ -169,11 +169,11 @@ namespace SOLNOTEC.SDK.LaMetric {
     }
 
     void buttonPressed(int index) {
-      onConsole?.Invoke($"{"LaMetric"} entering onButtonPressed: index {index}");
+      onConsole?.Invoke($"LaMetric entering onButtonPressed: index {index}");
 
       // When the queue refuses the values, the press is dropped and only logged.
       if (!queue.TryEnqueue(buttonList.getValues(index))) {
-        onConsole?.Invoke($"{"LaMetric"} failed to enqueue values: index {index}");
+        onConsole?.Invoke($"LaMetric failed to enqueue values: index {index}");
       }
     }
 
@@ -191,7 +191,7 @@ namespace SOLNOTEC.SDK.LaMetric {
       if (!laMetric.isLinked) {
         if (!connect()) {
           string extra = this.invalidKey ? " (your license key might be invalid)" : "";
-          onErrorLog($"{"LaMetric"}, failed to open: {host}, port {port} ({"cloud API"}){extra}, value «{valueAt(value, 0)}»");
+          onErrorLog($"LaMetric, failed to open: {host}, port {port} (cloud API){extra}, value «{valueAt(value, 0)}»");
 
           if (this.invalidKey) {
             linkDone();
@@ -273,7 +273,7 @@ namespace SOLNOTEC.SDK.LaMetric {
     }
 
     bool connect() {
-      onConsole?.Invoke($"{"LaMetric"} entering connect: {host}, {port} ({"cloud API"})");
+      onConsole?.Invoke($"LaMetric entering connect: {host}, {port} (cloud API)");
 
       // Under connectionLock, so host, port and token are read as the triple applyReal last
       // stored.
@@ -282,13 +282,12 @@ namespace SOLNOTEC.SDK.LaMetric {
           return false;
         }
 
-        bool opened;
         var linkHost = this.host;
         var linkPort = this.port;
         var linkToken = this.token;
         // Cleared before Link, so an onInvalidKey raised during Link reflects this attempt only.
         this.invalidKey = false;
-        opened = laMetric.Link(linkHost, linkPort, linkToken);
+        bool opened = laMetric.Link(linkHost, linkPort, linkToken);
         // Records the triple, e.g. "h,8080,t", so applyReal can leave unchanged settings linked.
         // Empty after a failed open.
         linkedWith = opened ? $"{linkHost},{linkPort},{linkToken}" : string.Empty;
@@ -306,7 +305,7 @@ namespace SOLNOTEC.SDK.LaMetric {
     /// scheduled.
     /// </summary>
     void relink() {
-      onConsole?.Invoke($"{"LaMetric"} entering freshly startForeverThread");
+      onConsole?.Invoke("LaMetric entering freshly startForeverThread");
 
       if (connect() ||
           this.invalidKey) {
@@ -318,7 +317,7 @@ namespace SOLNOTEC.SDK.LaMetric {
     }
 
     void availableChanged(bool value) {
-      onConsole?.Invoke($"{"LaMetric"} availableChanged {value}");
+      onConsole?.Invoke($"LaMetric availableChanged {value}");
       // The UI is refreshed only when availability actually changes.
       if (Device.isAvailable == value) {
         return;
@@ -332,7 +331,7 @@ namespace SOLNOTEC.SDK.LaMetric {
       string stepId, IDictionary<string, DriverEntityValue?> values) {
 
       try {
-        onConsole?.Invoke($"{"LaMetric"} entering ApplyConfigurationItems: action {action}, step '{stepId}'");
+        onConsole?.Invoke($"LaMetric entering ApplyConfigurationItems: action {action}, step '{stepId}'");
         if (stepId == "Information") {
           return null;
         }
@@ -365,7 +364,7 @@ namespace SOLNOTEC.SDK.LaMetric {
           base.RaiseDefinitionChangedEvent();
 
           onEnd();
-          onConsole?.Invoke($"{"LaMetric"} leaving ApplyConfigurationItems");
+          onConsole?.Invoke("LaMetric leaving ApplyConfigurationItems");
         }
       } catch (Exception e) {
         // Reported rather than thrown, so the reply below is still returned.
@@ -375,14 +374,14 @@ namespace SOLNOTEC.SDK.LaMetric {
       return handleApplyConfigurationItemsReturn();
     }
     void applyReal() {
-      onConsole?.Invoke($"{"LaMetric"} entering applyReal");
+      onConsole?.Invoke("LaMetric entering applyReal");
 
       // LicenseKey doubles as the link token. A port of 0 or less falls back to 8080.
       string newHost = (nd.getString("IPAddress") ?? string.Empty).Trim();
       int newPort = (int)nd.getLong("Port");
       string newToken = (nd.getString("LicenseKey") ?? string.Empty).Trim();
       if (newPort <= 0) {
-        newPort = 8080;
+        newPort = SOLNOTECLaMetric.defPort;
       }
       // Stored under the same lock connect reads them with.
       lock (connectionLock) {
@@ -418,7 +417,7 @@ namespace SOLNOTEC.SDK.LaMetric {
       } else if (check == null) {
 
         // --> .. and quickly catch unreachable hosts
-        onConsole?.Invoke($"  {"LaMetric"}, quick open failed: {host}, port {port}");
+        onConsole?.Invoke($"  LaMetric, quick open failed: {host}, port {port}");
         linkAgain(relink);
 
       } else {
@@ -432,18 +431,18 @@ namespace SOLNOTEC.SDK.LaMetric {
           return;
         }
 
-        onConsole?.Invoke($"  {"LaMetric"}, quick open failed: {host}, port {port}");
+        onConsole?.Invoke($"  LaMetric, quick open failed: {host}, port {port}");
         linkAgain(relink);
       }
     }
 
     public override void onInitialize() {
-      onConsole?.Invoke($"{"LaMetric"} entering onInitialize");
+      onConsole?.Invoke("LaMetric entering onInitialize");
       buttonList.updateUIInitialize();
     }
 
     public override void onUpdate() {
-      onConsole?.Invoke($"{"LaMetric"} entering onUpdate");
+      onConsole?.Invoke("LaMetric entering onUpdate");
       buttonList.updateUI();
     }
   }
