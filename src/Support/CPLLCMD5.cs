@@ -43,7 +43,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Initial-state constants per RFC 1321 §3.3, stored XOR-ed with <c>0x5A5A5A5A</c>.
         /// </summary>
-        private static readonly uint[] initXorBlender =
+        private static readonly uint[] initialState =
         {
             0x67452301u ^ 0x5A5A5A5A,
             0xefcdab89u ^ 0x5A5A5A5A,
@@ -100,13 +100,12 @@ namespace SOLNOTEC.Support
             // XOR-ing each stored value with the same mask again restores the RFC initial values.
             uint[] state =
             {
-                initXorBlender[0] ^ 0x5A5A5A5A,
-                initXorBlender[1] ^ 0x5A5A5A5A,
-                initXorBlender[2] ^ 0x5A5A5A5A,
-                initXorBlender[3] ^ 0x5A5A5A5A,
+                initialState[0] ^ 0x5A5A5A5A,
+                initialState[1] ^ 0x5A5A5A5A,
+                initialState[2] ^ 0x5A5A5A5A,
+                initialState[3] ^ 0x5A5A5A5A,
             };
 
-            byte[] block;
             // x is scratch for Compress, allocated once per digest and overwritten on every block.
             uint[] x = new uint[16];
 
@@ -121,7 +120,7 @@ namespace SOLNOTEC.Support
 
             // RFC 1321 §3.2 padding: one 0x80 byte + zeros to length mod 64 = 56 + 64-bit
             // little-endian bit length. One padding block if it fits, else two.
-            block = new byte[remaining < 56 ? 64 : 128];
+            byte[] block = new byte[remaining < 56 ? 64 : 128];
 
             // Example: 36 leftover bytes fit one 64-byte padding block. 56 to 63 leftover bytes
             // leave no room for the 0x80 byte plus 8 length bytes, so 128 bytes are used.
@@ -158,9 +157,9 @@ namespace SOLNOTEC.Support
         public static string computeHex(byte[] data, bool upper = false)
         {
             onConsole?.Invoke($"CPLLCMD5.computeHex begin (length={(data?.Length ?? 0)})");
-            byte[] pad = compute(data);
+            byte[] digest = compute(data);
             var sb = new StringBuilder(32);
-            foreach (byte x in pad)
+            foreach (byte x in digest)
             {
                 sb.Append(x.ToString(upper ? "X2" : "x2"));
             }
@@ -237,7 +236,7 @@ namespace SOLNOTEC.Support
 
                 // Shift amounts range from 4 to 23, never 0 or 32, so both shift operands stay in
                 // range.
-                b = b + (uint)((f << shifts[i]) | (f >> (32 - shifts[i])));
+                b += (f << shifts[i]) | (f >> (32 - shifts[i]));
             }
 
             // Adding the block result to the incoming state chains the blocks together.

@@ -237,8 +237,8 @@ namespace SOLNOTEC.Support
             {
                 try
                 {
-                    FileInfo ef = new FileInfo(@"/" + cEnableFlag);
-                    return ef.Exists ? (DateTime?)ef.LastWriteTime : null;
+                    FileInfo flag = new FileInfo(@"/" + cEnableFlag);
+                    return flag.Exists ? (DateTime?)flag.LastWriteTime : null;
                 }
                 catch (Exception)
                 {
