@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Issue 5: a support person turns the driver's trace on and off without restarting it, and
+    // A support person turns the driver's trace on and off without restarting it, and
     // can have it written to files.
     public class DebugTraceTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 namespace SOLNOTEC.Tests
 {
     /// <summary>
-    /// Issue 9: the device models' own rules.
+    /// The device models' own rules.
     /// </summary>
     public class DeviceModelTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace SOLNOTEC.Tests
 {
     /// <summary>
-    /// Issue 9: the LaMetric client's own calls against the clock stand-in, and the body rules.
+    /// The LaMetric client's own calls against the clock stand-in, and the body rules.
     /// </summary>
     public class LaMetricClientTests : IDisposable
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Issue 5: the driver checks its licence and reports when it is not licensed. The only
+    // The driver checks its licence and reports when it is not licensed. The only
     // server there is refuses, so every test here starts, and stays, unlicensed.
     public class LicenseTests
     {

@@ -10,7 +10,7 @@ using ApplyAction = Crestron.DeviceDrivers.SDK.EntityModel.DataDrivenConfigurati
 
 namespace SOLNOTEC.Tests
 {
-    // Issue 3: the installer saves the clock's address, port and key, and the driver links.
+    // The installer saves the clock's address, port and key, and the driver links.
     public class LinkTests
     {
         const string key = "k1";

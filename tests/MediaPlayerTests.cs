@@ -13,7 +13,7 @@ namespace SOLNOTEC.Tests
     /// </summary>
     public class MediaPlayerTests
     {
-        const string page = SOLNOTECDevice.CSIG_SERIAL + "1";
+        static readonly string page = SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING;
 
         static MediaPlayerDriver create(bool canControl = true)
         {

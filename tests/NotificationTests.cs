@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    // Issue 4: a notification button pressed, or selected by its text, reaches the clock.
+    // A notification button pressed, or selected by its text, reaches the clock.
     public class NotificationTests
     {
         const string key = "k1";

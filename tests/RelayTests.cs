@@ -14,9 +14,9 @@ namespace SOLNOTEC.Tests
     /// </summary>
     public class RelayTests
     {
-        const string page = SOLNOTECDevice.CSIG_SERIAL + "1";
-        const string marker = SOLNOTECDevice.CSIG_SERIAL + "2";
-        const string label = SOLNOTECDevice.CSIG_SERIAL + "5";
+        static readonly string page = SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_WARNING;
+        static readonly string marker = SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_PAGE_HEADER;
+        static readonly string label = SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_TEXT_CLOSED;
 
         static RelayDriver create(bool isDevice = true, bool hasEnableDisable = false, DriverImplementationResources resources = null)
         {
@@ -55,7 +55,7 @@ namespace SOLNOTEC.Tests
                 Assert.True(driver.RunAction("Toggle100press"));
                 Assert.Equal(new[] { "close" }, driver.relay.calls);
                 Assert.Equal("closed", value(driver, "Toggle100state"));
-                Assert.Equal("closed", value(driver, SOLNOTECDevice.CSIG_SERIAL + "8"));
+                Assert.Equal("closed", value(driver, SOLNOTECDevice.CSIG_SERIAL + SOLNOTECDevice.IX_STATE));
                 Assert.Equal("Close", value(driver, label));
 
                 driver.RunAction("Toggle100press");

@@ -13,7 +13,7 @@ using Xunit;
 namespace SOLNOTEC.Tests
 {
     /// <summary>
-    /// Issue 9: the support helpers - the HTTP listener, MD5, AES-GCM, the logger, and the queue
+    /// The support helpers - the HTTP listener, MD5, AES-GCM, the logger, and the queue
     /// and poller they rest on.
     /// </summary>
     public class SupportTests
